@@ -12,6 +12,11 @@ using System.Timers;
 namespace SOLNOTEC.Support
 {
     /// <summary>
+    /// Handles a new value of SOLNOTECAnalog.onAnalog, as Crestron 0-65535.
+    /// </summary>
+    public delegate void SOLNOTECAnalogChanged(ushort value);
+
+    /// <summary>
     /// Ramps an ushort value that is in Crestron format 0-65535 which is not linearly mapped
     /// to 0% to 100% values but rather mapped to 0% to 99%, 1% to 100%, from a Raise or Lower
     /// start (pressed) that could be released early and is timer based on an increment amount.
