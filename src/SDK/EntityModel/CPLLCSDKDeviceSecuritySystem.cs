@@ -72,11 +72,7 @@ namespace SOLNOTEC.SDK.EntityModel
         /// <summary>
         /// Sets up the alarms, all clear, and publishes.
         /// </summary>
-        public void establishSetAlarms()
-        {
-            lock (_lock) foreach (Alarm __alarm in Enum.GetValues<Alarm>()) _alarms[__alarm] = false;
-            Update();
-        }
+        public void establishSetAlarms() { clearAlarms(); }
 
         public void setAlarm(Alarm alarm)
         {
@@ -88,7 +84,7 @@ namespace SOLNOTEC.SDK.EntityModel
         public void clearAlarms()
         {
             onConsole?.Invoke("CPLLCSDKDeviceSecuritySystem.clearAlarms");
-            lock (_lock) foreach (Alarm __alarm in _alarms.Keys.ToList()) _alarms[__alarm] = false;
+            lock (_lock) foreach (Alarm __alarm in Enum.GetValues<Alarm>()) _alarms[__alarm] = false;
             Update();
         }
 
