@@ -19,9 +19,9 @@ namespace SOLNOTEC.Tests
             using SOLNOTECAnalog __analog = new() { startTimer = 1, incrementTimer = 1 };
             __analog.onAnalog += __reported.Enqueue;
 
-            // Held, it steps up to Max and stops there.
+            // Held, it steps one percent at a time up to Max, 100% as 65535, and stops there.
             __analog.Raise(true);
-            Assert.True(SpinWait.SpinUntil(() => __reported.Contains((ushort)100), 20000));
+            Assert.True(SpinWait.SpinUntil(() => __reported.Contains((ushort)65535), 20000));
             Assert.True(__reported.Zip(__reported.Skip(1)).All(p => p.First < p.Second));
 
             // Released at once, only the first step is taken: a held clock meanwhile takes 100.
@@ -31,15 +31,19 @@ namespace SOLNOTEC.Tests
             __analog.Lower(false);
             using SOLNOTECAnalog __clock = new() { startTimer = 1, incrementTimer = 1 };
             __clock.Raise(true);
-            Assert.True(SpinWait.SpinUntil(() => __clock.uShortValue == 100, 20000));
-            Assert.Equal(new ushort[] { 99 }, __reported);
+            Assert.True(SpinWait.SpinUntil(() => __clock.uShortValue == 65535, 20000));
+            Assert.Equal(new ushort[] { 65142 }, __reported);
 
-            __analog.Ramp(97);
-            Assert.True(SpinWait.SpinUntil(() => __reported.Contains((ushort)97), 20000));
-            Assert.Equal(new ushort[] { 99, 98, 97 }, __reported);
+            __analog.Ramp(65140);
+            Assert.True(SpinWait.SpinUntil(() => __reported.Contains((ushort)65140), 20000));
+            Assert.Equal(new ushort[] { 65142, 65141, 65140 }, __reported);
 
-            __analog.updateAnalog(500);
-            Assert.Equal((ushort)500, __reported.Last());
+            // A level set from outside, 50%, is stepped from there: Raise makes it 51%.
+            __analog.updateAnalog(32900);
+            Assert.Equal((ushort)32900, __reported.Last());
+            __analog.Raise(true);
+            __analog.Raise(false);
+            Assert.Equal((ushort)33558, __reported.Last());
         }
 
         [Fact]

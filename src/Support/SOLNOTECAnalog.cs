@@ -370,17 +370,17 @@ namespace SOLNOTEC.Support
         }
 
         /// <summary>
-        /// Moves _shortValue one unit toward Max or Min and returns whether another step is
-        /// possible. With Max 100, 98 becomes 99 and returns true; 99 becomes 100 and returns
-        /// false. Callers hold Lock.
+        /// Moves _shortValue one percent toward Max or Min and returns whether another step is
+        /// possible. With Max 100, 98% becomes 99% and returns true; 99% becomes 100% (65535) and
+        /// returns false. Callers hold Lock.
         /// </summary>
         private bool step(bool up)
         {
-            ushort was = _shortValue;
+            ushort was = FromCrestron(_shortValue);
             ushort now = up
                 ? ((was < Max) ? (ushort)(was + 1) : Max)
                 : ((was > Min) ? (ushort)(was - 1) : Min);
-            set(now);
+            set(ToCrestron(now));
             return up ? now < Max : now > Min;
         }
 

@@ -111,7 +111,7 @@ namespace SOLNOTEC.SDK.Host
         }
 
         /// <summary>
-        /// Guards _promptingPolling, _switch, _thread, _running and _disposing.
+        /// Guards _promptingPolling, _switch, _running and _disposing.
         /// </summary>
         private readonly object _tokenLock = new object();
 
@@ -122,11 +122,10 @@ namespace SOLNOTEC.SDK.Host
         /// </summary>
         private int _switch;
         /// <summary>
-        /// _thread and _running record which thread is running a link action and for which
-        /// generation; _thread is null while none runs.
+        /// _running records, for each thread running a link action, the generation it runs for;
+        /// a thread has no entry while it runs none.
         /// </summary>
-        private Thread _thread;
-        private int _running;
+        private readonly Dictionary<Thread, int> _running = new Dictionary<Thread, int>();
         private volatile bool _disposing;
 
         /// <summary>
@@ -146,7 +145,7 @@ namespace SOLNOTEC.SDK.Host
                 // thread's endLink may not re-arm the poller. If endLink ran on this same thread,
                 // it advanced _running together with _switch, so the action may still request a
                 // new attempt.
-                if (_thread == Thread.CurrentThread && _running != _switch)
+                if (_running.TryGetValue(Thread.CurrentThread, out int __ran) && __ran != _switch)
                 {
                     onConsole?.Invoke("CPLLCSDKExtension.LinkAgain-> aborted");
                     return;
@@ -175,7 +174,7 @@ namespace SOLNOTEC.SDK.Host
 
         /// <summary>
         /// Runs when the poller times out. It records the thread and generation under the lock,
-        /// runs the action outside it, and clears _thread afterwards even if the action throws.
+        /// runs the action outside it, and removes that record afterwards even if the action throws.
         /// </summary>
         private void runLink(Action a, int t)
         {
@@ -186,8 +185,7 @@ namespace SOLNOTEC.SDK.Host
             {
                 // Callbacks from an ended generation, or arriving after disposal, stop here.
                 if (_disposing || t != _switch) return;
-                _thread = Thread.CurrentThread;
-                _running = t;
+                _running[Thread.CurrentThread] = t;
             }
             finally { Monitor.Exit(_tokenLock); }
 
@@ -200,7 +198,7 @@ namespace SOLNOTEC.SDK.Host
             finally
             {
                 Monitor.Enter(_tokenLock);
-                try { _thread = null; }
+                try { _running.Remove(Thread.CurrentThread); }
                 finally { Monitor.Exit(_tokenLock); }
             }
         }
@@ -226,7 +224,7 @@ namespace SOLNOTEC.SDK.Host
                 _switch++;
                 // Keeps a link action on this same thread allowed to call linkAgain afterwards
                 // (see the check in linkAgain).
-                if (_thread == Thread.CurrentThread) _running = _switch;
+                if (_running.ContainsKey(Thread.CurrentThread)) _running[Thread.CurrentThread] = _switch;
                 __polling = _promptingPolling;
                 _promptingPolling = null;
             }
