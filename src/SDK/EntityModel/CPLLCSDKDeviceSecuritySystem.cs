@@ -30,7 +30,7 @@ namespace SOLNOTEC.SDK.EntityModel
         private readonly object _lock = new();
         private readonly ICPLLCOwner _owner;
         private readonly SOLNOTECSecuritySystemDevice _device;
-        private readonly Dictionary<Alarm, bool> _alarms = new();
+        private readonly HashSet<Alarm> _alarms = new();
         private bool _licensed;
         private volatile bool _linked;
 
@@ -77,14 +77,14 @@ namespace SOLNOTEC.SDK.EntityModel
         public void setAlarm(Alarm alarm)
         {
             onConsole?.Invoke(string.Format("CPLLCSDKDeviceSecuritySystem.setAlarm {0}", alarm));
-            lock (_lock) _alarms[alarm] = true;
+            lock (_lock) _alarms.Add(alarm);
             Update();
         }
 
         public void clearAlarms()
         {
             onConsole?.Invoke("CPLLCSDKDeviceSecuritySystem.clearAlarms");
-            lock (_lock) foreach (Alarm __alarm in Enum.GetValues<Alarm>()) _alarms[__alarm] = false;
+            lock (_lock) _alarms.Clear();
             Update();
         }
 
@@ -106,7 +106,7 @@ namespace SOLNOTEC.SDK.EntityModel
                 isReady = __security.isReady;
                 isAvailable = _device.isAvailable;
                 isLicensed = _licensed;
-                alarms = _alarms.Where(a => a.Value).Select(a => a.Key).OrderBy(a => a).ToList();
+                alarms = _alarms.OrderBy(a => a).ToList();
             }
             onConsole?.Invoke(string.Format("CPLLCSDKDeviceSecuritySystem.Update {0} {1} {2} {3} [{4}]",
                 armingMode, isReady, isAvailable, isLicensed, string.Join(",", alarms)));
