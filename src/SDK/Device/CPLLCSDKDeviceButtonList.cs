@@ -27,20 +27,16 @@ namespace SOLNOTEC.SDK.Device
 
         protected virtual CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            return new CPLLCSDKExtensionUIButtonList(ghk(), ghl().coverType, 100, item, number);
+            return new CPLLCSDKExtensionUIButtonList(getOwner(), getDevice().coverType, 100, item, number);
         }
 
         /// <summary>
         /// The device.
         /// </summary>
-        protected SOLNOTECBaseDevice cgw() { return _device; }
+        protected SOLNOTECListButtonsDevice getDevice() { return _device; }
         /// <summary>
         /// The owner, which the UI list is given.
         /// </summary>
-        protected ICPLLCOwner ghk() { return _owner; }
-        /// <summary>
-        /// The device's list part.
-        /// </summary>
-        protected SOLNOTECListButtonsDevice ghl() { return _device; }
+        protected ICPLLCOwner getOwner() { return _owner; }
     }
 }

@@ -21,8 +21,8 @@ namespace SOLNOTEC.SDK.Device
 		/// </summary>
 		protected override CPLLCSDKExtensionUIButtonList newList(string item, int number)
 		{
-			onConsole?.Invoke($"{cgw().Name}] newList {item}:{number}");
-			return new CPLLCSDKExtensionUIListInterlock(ghk(), ghl().coverType, 100, item, number);
+			onConsole?.Invoke($"{getDevice().Name}] newList {item}:{number}");
+			return new CPLLCSDKExtensionUIListInterlock(getOwner(), getDevice().coverType, 100, item, number);
 		}
 		/// <summary>
 		/// The mode is always logged, but if _list is not an interlock list the call does nothing
@@ -30,7 +30,7 @@ namespace SOLNOTEC.SDK.Device
 		/// </summary>
 		public void setMode(string mode)
 		{
-			onConsole?.Invoke("mode interlock: " + cgw().Name + " " + mode);
+			onConsole?.Invoke("mode interlock: " + getDevice().Name + " " + mode);
 			(_list as CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
 		}
 	}
