@@ -35,14 +35,14 @@ namespace SOLNOTEC.Tests
             onConsole = lines.Enqueue;
             beginExtension(true, true);
             standardPromptsExtension();
-            nd.addString("IPAddress", "IP address", "Address of the device", string.Empty, true, false);
+            definition.addString("IPAddress", "IP address", "Address of the device", string.Empty, true, false);
             establishConfiguration(ApplyConfigurationItems);
         }
 
         protected override ConfigurationItemErrors ApplyConfigurationItems(Action_ action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
             base.ApplyConfigurationItems(action, stepId, values);
-            if (nd.getString("IPAddress") == "bad") { invalidIPAddress(); invalidUsernamePassword(); invalidToken(); invalidURL(); }
+            if (definition.getString("IPAddress") == "bad") { invalidIPAddress(); invalidUsernamePassword(); invalidToken(); invalidURL(); }
             return handleApplyConfigurationItemsReturn();
         }
 

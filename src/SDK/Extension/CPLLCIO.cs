@@ -21,29 +21,29 @@ namespace SOLNOTEC.SDK.Extension
                 if (string.IsNullOrEmpty(__item.Label)) __item.Label = __item.Name;
         }
 
-        public static void invalidIPAddress(Dictionary<string, string> eDict, CPLLCSDKDefinition nd)
+        public static void invalidIPAddress(Dictionary<string, string> eDict, CPLLCSDKDefinition definition)
         {
-            invalid(eDict, nd, "Invalid IP address.", "IPAddress");
+            invalid(eDict, definition, "Invalid IP address.", "IPAddress");
         }
 
-        public static void invalidUsernamePassword(Dictionary<string, string> eDict, CPLLCSDKDefinition nd)
+        public static void invalidUsernamePassword(Dictionary<string, string> eDict, CPLLCSDKDefinition definition)
         {
-            invalid(eDict, nd, "Invalid username or password.", "Username", "Password");
+            invalid(eDict, definition, "Invalid username or password.", "Username", "Password");
         }
 
-        public static void invalidToken(Dictionary<string, string> eDict, CPLLCSDKDefinition nd)
+        public static void invalidToken(Dictionary<string, string> eDict, CPLLCSDKDefinition definition)
         {
-            invalid(eDict, nd, "Invalid token.", "Token");
+            invalid(eDict, definition, "Invalid token.", "Token");
         }
 
-        public static void invalidURL(Dictionary<string, string> eDict, CPLLCSDKDefinition nd)
+        public static void invalidURL(Dictionary<string, string> eDict, CPLLCSDKDefinition definition)
         {
-            invalid(eDict, nd, "Invalid URL.", "URL");
+            invalid(eDict, definition, "Invalid URL.", "URL");
         }
 
-        private static void invalid(Dictionary<string, string> eDict, CPLLCSDKDefinition nd, string message, params string[] items)
+        private static void invalid(Dictionary<string, string> eDict, CPLLCSDKDefinition definition, string message, params string[] items)
         {
-            nd.onConsole?.Invoke(string.Format("CPLLCIO.invalid {0} {1}", string.Join(",", items), message));
+            definition.onConsole?.Invoke(string.Format("CPLLCIO.invalid {0} {1}", string.Join(",", items), message));
             foreach (string __item in items) eDict[__item] = message;
         }
     }

@@ -1,7 +1,7 @@
 /*
- * The prompt definition of a driver (nd): adds the configuration items the host shows to the
- * creation args, and keeps each item's value of the last configuration pass and whether that pass
- * changed it.
+ * The prompt definition of a driver: adds the configuration items the host shows to the creation
+ * args, and keeps each item's value of the last configuration pass and whether that pass changed
+ * it.
  */
 using System;
 using System.Collections.Generic;

@@ -1,10 +1,10 @@
 /*
  * Base of a driver extension: holds what the host hands over (creation args and resources), the
- * device, its settings and the prompt definition nd. beginExtension creates nd, the driver adds its
- * prompts, and endExtension builds the configuration controller through which the host applies its
- * passes. A pass records each defined item's value, marks what changed, and puts "Required
- * attribute is missing." into eDict for a required item left empty. As the owner of the device
- * wrappers it keeps the entities they make reachable by the host.
+ * device, its settings and the prompt definition. beginExtension creates the definition, the
+ * driver adds its prompts, and endExtension builds the configuration controller through which the
+ * host applies its passes. A pass records each defined item's value, marks what changed, and puts
+ * "Required attribute is missing." into eDict for a required item left empty. As the owner of the
+ * device wrappers it keeps the entities they make reachable by the host.
  */
 using System;
 using System.Collections.Generic;
@@ -35,13 +35,13 @@ namespace SOLNOTEC.SDK.Extension
         protected CPLLCSDKDeviceSettings Settings;
         protected string _module;
         protected readonly DriverImplementationResources Resources;
-        protected CPLLCSDKDefinition nd;
+        protected CPLLCSDKDefinition definition;
         /// <summary>
         /// The errors of the current pass, item name to message.
         /// </summary>
         protected readonly Dictionary<string, string> eDict = new();
         protected string _licenseKey;
-        protected Dictionary<string, CPLLCSDKAttribute> Attributes => nd.Attributes;
+        protected Dictionary<string, CPLLCSDKAttribute> Attributes => definition.Attributes;
 
         private readonly DriverControllerCreationArgs _args;
 
@@ -112,20 +112,20 @@ namespace SOLNOTEC.SDK.Extension
         protected void beginExtension(bool extension, bool locked)
         {
             onConsole?.Invoke(string.Format("CPLLCSDKExtensionBase.beginExtension {0} {1}", extension, locked));
-            nd = new CPLLCSDKDefinition(_args) { onConsole = isTesting ? toConsole : null };
+            definition = new CPLLCSDKDefinition(_args) { onConsole = isTesting ? toConsole : null };
         }
 
         protected void standardPromptsExtension()
         {
-            nd.addString("LicenseKey", "License Key", "Key that licenses this driver", string.Empty, false, false);
+            definition.addString("LicenseKey", "License Key", "Key that licenses this driver", string.Empty, false, false);
         }
 
         protected void endExtension(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
         {
             onConsole?.Invoke("CPLLCSDKExtensionBase.endExtension");
-            CPLLCIO.fillIn(nd.Args.Definition.Items);
-            ConfigurationController = new DelegateDataDrivenConfigurationController(nd.Args, func);
-            nd.ConfigurationController = ConfigurationController;
+            CPLLCIO.fillIn(definition.Args.Definition.Items);
+            ConfigurationController = new DelegateDataDrivenConfigurationController(definition.Args, func);
+            definition.ConfigurationController = ConfigurationController;
         }
 
         protected virtual ConfigurationItemErrors ApplyConfigurationItems(
@@ -136,7 +136,7 @@ namespace SOLNOTEC.SDK.Extension
             onConsole?.Invoke(string.Format("CPLLCSDKExtensionBase.ApplyConfigurationItems {0} {1}", action, stepId));
 
             eDict.Clear();
-            foreach (ConfigurationItem __item in nd.Args.Definition.Items)
+            foreach (ConfigurationItem __item in definition.Args.Definition.Items)
             {
                 string __value = values.TryGetValue(__item.Name, out DriverEntityValue? __entry) ? __entry?.Value : null;
                 if (!Attributes.TryGetValue(__item.Name, out CPLLCSDKAttribute __attribute))

@@ -258,9 +258,9 @@ namespace SOLNOTEC.SDK.Host
             Settings.isTesting = o;
             getDebugSwitch().onConsole = o ? toConsole : null;
 
-            onConsole?.Invoke(string.Format("CPLLCSDKExtension.establishDebugging.onChanged {0} {1}", o, nd != null));
+            onConsole?.Invoke(string.Format("CPLLCSDKExtension.establishDebugging.onChanged {0} {1}", o, definition != null));
 
-            if (nd != null) nd.onConsole = o ? toConsole : null;
+            if (definition != null) definition.onConsole = o ? toConsole : null;
 
             debuggingChanged(o);
         }
@@ -334,7 +334,7 @@ namespace SOLNOTEC.SDK.Host
                 bool __found = Attributes.ContainsKey("LicenseKey");
                 bool __changed = __found && Attributes["LicenseKey"].Changed;
                 // _licenseKey keeps its previous value unless the attribute changed in this pass.
-                if (__changed) _licenseKey = nd.getString("LicenseKey");
+                if (__changed) _licenseKey = definition.getString("LicenseKey");
                 getLicense().applyKey(__found, __changed, _licenseKey);
             }
             onConsole?.Invoke("CPLLCSDKExtension.ApplyConfigurationItems-done");
@@ -346,11 +346,11 @@ namespace SOLNOTEC.SDK.Host
         {
             onConsole?.Invoke("CPLLCSDKExtension.establishConfiguration");
 
-            // Definition items are completed before the controller is built from nd.Args; the same
-            // controller is then stored on both this and nd.
-            CPLLCIO.fillIn(nd.Args.Definition.Items);
-            ConfigurationController = new DelegateDataDrivenConfigurationController(nd.Args, func);
-            nd.ConfigurationController = ConfigurationController;
+            // Definition items are completed before the controller is built from
+            // definition.Args; the same controller is then stored on both this and definition.
+            CPLLCIO.fillIn(definition.Args.Definition.Items);
+            ConfigurationController = new DelegateDataDrivenConfigurationController(definition.Args, func);
+            definition.ConfigurationController = ConfigurationController;
         }
 
         public static bool nativePools(DriverControllerCreationArgs args)
@@ -391,31 +391,31 @@ namespace SOLNOTEC.SDK.Host
         }
 
         /// <summary>
-        /// This and the next three helpers pass eDict and nd to the matching CPLLCIO routine for
-        /// their error kind.
+        /// This and the next three helpers pass eDict and definition to the matching CPLLCIO
+        /// routine for their error kind.
         /// </summary>
         protected void invalidIPAddress()
         {
             onConsole?.Invoke("CPLLCSDKExtension.invalidIPAddress");
-            CPLLCIO.invalidIPAddress(eDict, nd);
+            CPLLCIO.invalidIPAddress(eDict, definition);
         }
 
         protected void invalidUsernamePassword()
         {
             onConsole?.Invoke("CPLLCSDKExtension.invalidUsernamePassword");
-            CPLLCIO.invalidUsernamePassword(eDict, nd);
+            CPLLCIO.invalidUsernamePassword(eDict, definition);
         }
 
         protected void invalidToken()
         {
             onConsole?.Invoke("CPLLCSDKExtension.invalidToken");
-            CPLLCIO.invalidToken(eDict, nd);
+            CPLLCIO.invalidToken(eDict, definition);
         }
 
         protected void invalidURL()
         {
             onConsole?.Invoke("CPLLCSDKExtension.invalidURL");
-            CPLLCIO.invalidURL(eDict, nd);
+            CPLLCIO.invalidURL(eDict, definition);
         }
 
         // -------------------------------------------------------------

@@ -176,7 +176,7 @@ namespace SOLNOTEC.SDK.Virtual.SecuritySystem
             standardPromptsExtension();
 
             // Defaults to empty, which isValidDisarmCode treats as no code required.
-            nd.addString("DisarmCode", "Security Disarm Code", "Code required to disarm the security system", string.Empty, false, false);
+            definition.addString("DisarmCode", "Security Disarm Code", "Code required to disarm the security system", string.Empty, false, false);
 
             endExtension(ApplyConfigurationItems);
         }
@@ -265,7 +265,7 @@ namespace SOLNOTEC.SDK.Virtual.SecuritySystem
 
                 // Read after the base pass; a missing value becomes empty and spaces are trimmed,
                 // matching how the entered code is trimmed when checked.
-                _disarmCode = (nd.getString("DisarmCode") ?? string.Empty).Trim();
+                _disarmCode = (definition.getString("DisarmCode") ?? string.Empty).Trim();
 
                 // The wrapper is updated and onEnd is called only after an error-free pass.
                 if (eDict.Count == 0)
