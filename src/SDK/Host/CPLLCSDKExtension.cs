@@ -40,9 +40,9 @@ namespace SOLNOTEC.SDK.Host
         private bool _nativePools = false;
 
         public bool isLicenseManager { get { return _isLicenseManager; } }
-        private void setLicenseManager(bool aa) { _isLicenseManager = aa; }
+        private void setLicenseManager(bool value) { _isLicenseManager = value; }
         public bool useNativePools { get { return _nativePools; } }
-        private void setNativePools(bool aa) { _nativePools = aa; }
+        private void setNativePools(bool value) { _nativePools = value; }
 
         protected CPLLCSDKExtension(
             DriverControllerCreationArgs args,
@@ -88,9 +88,9 @@ namespace SOLNOTEC.SDK.Host
         }
 
         internal LicenseKey getLicense() { return _license; }
-        internal void setLicense(LicenseKey aa) { _license = aa; }
+        internal void setLicense(LicenseKey value) { _license = value; }
         internal SOLNOTECDebugSwitch getDebugSwitch() { return _debugSwitch; }
-        internal void setDebugSwitch(SOLNOTECDebugSwitch aa) { _debugSwitch = aa; }
+        internal void setDebugSwitch(SOLNOTECDebugSwitch value) { _debugSwitch = value; }
         internal SOLNOTECLogger getLogger() { return getDebugSwitch().Logger; }
 
         public override void Dispose()
@@ -176,30 +176,26 @@ namespace SOLNOTEC.SDK.Host
         /// Runs when the poller times out. It records the thread and generation under the lock,
         /// runs the action outside it, and removes that record afterwards even if the action throws.
         /// </summary>
-        private void runLink(Action a, int t)
+        private void runLink(Action link, int generation)
         {
-            onConsole?.Invoke(string.Format("CPLLCSDKExtension.LinkAgain->...({0})", t));
+            onConsole?.Invoke(string.Format("CPLLCSDKExtension.LinkAgain->...({0})", generation));
 
-            Monitor.Enter(_tokenLock);
-            try
+            lock (_tokenLock)
             {
                 // Callbacks from an ended generation, or arriving after disposal, stop here.
-                if (_disposing || t != _switch) return;
-                _running[Thread.CurrentThread] = t;
+                if (_disposing || generation != _switch) return;
+                _running[Thread.CurrentThread] = generation;
             }
-            finally { Monitor.Exit(_tokenLock); }
 
             try
             {
                 // Run outside the lock so other threads can call linkAgain, linkDone or endLink
                 // while the action is running.
-                if (a != null) a();
+                link?.Invoke();
             }
             finally
             {
-                Monitor.Enter(_tokenLock);
-                try { _running.Remove(Thread.CurrentThread); }
-                finally { Monitor.Exit(_tokenLock); }
+                lock (_tokenLock) _running.Remove(Thread.CurrentThread);
             }
         }
 
@@ -213,14 +209,14 @@ namespace SOLNOTEC.SDK.Host
             endLink(false);
         }
 
-        private void endLink(bool d)
+        private void endLink(bool disposing)
         {
-            onConsole?.Invoke(string.Format("CPLLCSDKExtension.linkAgain.end {0}", d));
+            onConsole?.Invoke(string.Format("CPLLCSDKExtension.linkAgain.end {0}", disposing));
 
             SOLNOTECPolling __polling;
             lock (_tokenLock)
             {
-                if (d) _disposing = true;
+                if (disposing) _disposing = true;
                 _switch++;
                 // Keeps a link action on this same thread allowed to call linkAgain afterwards
                 // (see the check in linkAgain).
@@ -235,7 +231,7 @@ namespace SOLNOTEC.SDK.Host
 
         protected void establishDebugging()
         {
-            onConsole?.Invoke(string.Format("CPLLCSDKExtension.establishDebugging"));
+            onConsole?.Invoke("CPLLCSDKExtension.establishDebugging");
 
             // Callbacks are attached before Start so that state changes from then on reach
             // onDebuggingChanged.
@@ -249,20 +245,20 @@ namespace SOLNOTEC.SDK.Host
             getDebugSwitch().Start();
         }
 
-        private void onDebuggingChanged(bool o)
+        private void onDebuggingChanged(bool on)
         {
             // The argument is replaced by the switch's own isOn, so the switch's current state is
             // what gets applied everywhere.
-            o = getDebugSwitch().isOn;
-            isTesting = o;
-            Settings.isTesting = o;
-            getDebugSwitch().onConsole = o ? toConsole : null;
+            on = getDebugSwitch().isOn;
+            isTesting = on;
+            Settings.isTesting = on;
+            getDebugSwitch().onConsole = on ? toConsole : null;
 
-            onConsole?.Invoke(string.Format("CPLLCSDKExtension.establishDebugging.onChanged {0} {1}", o, definition != null));
+            onConsole?.Invoke(string.Format("CPLLCSDKExtension.establishDebugging.onChanged {0} {1}", on, definition != null));
 
-            if (definition != null) definition.onConsole = o ? toConsole : null;
+            if (definition != null) definition.onConsole = on ? toConsole : null;
 
-            debuggingChanged(o);
+            debuggingChanged(on);
         }
 
         public virtual void debuggingChanged(bool on) { }
@@ -302,15 +298,15 @@ namespace SOLNOTEC.SDK.Host
 
         // --------------------------------------------------------------------------------
 
-        private const Crestron.DeviceDrivers.SDK.EntityModel.DataDrivenConfigurationController.ApplyConfigurationAction InterimAction =
-            (Crestron.DeviceDrivers.SDK.EntityModel.DataDrivenConfigurationController.ApplyConfigurationAction)2;
+        private const DataDrivenConfigurationController.ApplyConfigurationAction InterimAction =
+            (DataDrivenConfigurationController.ApplyConfigurationAction)2;
 
         /// <summary>
         /// Tracks whether this is the first real configuration pass, hands off to the base, then
         /// applies licence key changes when the pass produced no errors.
         /// </summary>
-        protected override Crestron.DeviceDrivers.SDK.EntityModel.ConfigurationItemErrors ApplyConfigurationItems(
-                Crestron.DeviceDrivers.SDK.EntityModel.DataDrivenConfigurationController.ApplyConfigurationAction action,
+        protected override ConfigurationItemErrors ApplyConfigurationItems(
+                DataDrivenConfigurationController.ApplyConfigurationAction action,
                 string stepId,
                 IDictionary<string, DriverEntityValue?> values)
         {
@@ -318,7 +314,7 @@ namespace SOLNOTEC.SDK.Host
 
             // Bypass is on only for a pass with the default action while _firstConfiguration is
             // still true; any later pass clears it again.
-            _bypassConfigurationCheck = _firstConfiguration && action == default(Crestron.DeviceDrivers.SDK.EntityModel.DataDrivenConfigurationController.ApplyConfigurationAction);
+            _bypassConfigurationCheck = _firstConfiguration && action == default(DataDrivenConfigurationController.ApplyConfigurationAction);
             // InterimAction passes and the Initialize step leave _firstConfiguration set, so the
             // first real pass can still be recognised.
             if (action != InterimAction && stepId != "Initialize") _firstConfiguration = false;
