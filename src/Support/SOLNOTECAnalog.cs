@@ -1,9 +1,9 @@
 /*
  * Ramps a ushort value with System.Timers timers, either one step at a time while Raise or Lower
  * is held, or toward a target with Ramp, and raises onAnalog after changes. All state is guarded
- * by Lock. set() stops the active timer and bumps _switch, so callbacks from an earlier ramp see a
- * different generation and return. Each value write bumps _change, and _trigger hands the latest
- * value to onAnalog outside the lock, one caller at a time, until _comitted catches up. Static
+ * by Lock. stopTimer() stops the active timer and bumps _switch, so callbacks from an earlier ramp
+ * see a different generation and return. Each value write bumps _change, and _trigger hands the latest
+ * value to onAnalog outside the lock, one caller at a time, until _committed catches up. Static
  * helpers convert between 0-100 percentages and the 0-65535 scale.
  */
 using System;
@@ -114,7 +114,7 @@ namespace SOLNOTEC.Support
         /// <summary>
         /// Formatted ToString.
         /// </summary>
-        /// <returns>Human readable SOLNOTECRamp string.</returns>
+        /// <returns>Human readable SOLNOTECAnalog string.</returns>
         public override string ToString()
         {
             return string.Format("[{0}];uShort={1}", base.ToString(), uShortValue);
@@ -163,7 +163,7 @@ namespace SOLNOTEC.Support
         {
             // Bumps _switch and disposes the timer; no event is raised because the value does not
             // change.
-            lock (Lock) set();
+            lock (Lock) stopTimer();
         }
 
         /// <summary>
@@ -185,7 +185,7 @@ namespace SOLNOTEC.Support
             bool notify = false;
             lock (Lock)
             {
-                set();                                      // Supported - Stop
+                stopTimer();                                // Supported - Stop
                 ushort current = _shortValue;               // from
 
                 if (target == current)
@@ -227,7 +227,7 @@ namespace SOLNOTEC.Support
                                 set(next);
                                 if (_shortValue == target)
                                 {
-                                    set();                      // Stop
+                                    stopTimer();                // Stop
                                     break;
                                 }
                             }
@@ -261,14 +261,14 @@ namespace SOLNOTEC.Support
         /// <summary>
         /// Converts from Crestron value 0-65535 to Percentage step.
         /// </summary>
-        /// <param name="percentage">Crestron 0-65535 to convert to 0-100.</param>
+        /// <param name="analog">Crestron 0-65535 to convert to 0-100.</param>
         /// <returns>0 to 100 value.</returns>
-        public static ushort FromCrestron(ushort percentage)
+        public static ushort FromCrestron(ushort analog)
         {
-            if (percentage == Crestron100Percent) return 100;           // just to make up after the 1:658.45f == 65535:100.05791504f
+            if (analog == Crestron100Percent) return 100;           // just to make up after the 1:658.45f == 65535:100.05791504f
             // Rounds to the nearest step: 32900 / 658 = 50.0, plus 0.5 truncates to 50; 65142
             // gives 99.
-            return (ushort)(percentage / (float)Crestron1Percent + 0.5f);
+            return (ushort)(analog / (float)Crestron1Percent + 0.5f);
         }
 
         /// <summary>
@@ -287,7 +287,7 @@ namespace SOLNOTEC.Support
                 return outLow;
             // Example: value 5 with input 0..10 and output 0..100 gives 50; the cast truncates any
             // fraction toward zero.
-            return (short)((((float)(value - inLow) / (float)(inHigh - inLow)) * (outHigh - outLow)) + outLow);
+            return (short)((((float)(value - inLow) / (inHigh - inLow)) * (outHigh - outLow)) + outLow);
         }
 
         /// <summary>
@@ -326,39 +326,39 @@ namespace SOLNOTEC.Support
         {
             lock (Lock)
             {
-                set();                                      // Supported - Stop
+                stopTimer();                                // Supported - Stop
 
                 if (step(up))
                 {
-                    int _local = _switch;
+                    int __switch = _switch;
                     // Math.Max keeps the interval at least 1 ms, since System.Timers.Timer rejects
                     // an interval of zero.
-                    _timer = new Timer((double)Math.Max((int)startTimer, 1)) { AutoReset = false };
+                    _timer = new Timer(Math.Max((int)startTimer, 1)) { AutoReset = false };
                     _timer.Elapsed += delegate
                     {
                         lock (Lock)
                         {
                             // A release or a newer press changed _switch, so this earlier callback
                             // does nothing.
-                            if (_local != _switch) return;
+                            if (__switch != _switch) return;
                             if (step(up))
                             {
-                                // _timer is replaced so that set() always stops whichever timer is
-                                // current.
+                                // _timer is replaced so that stopTimer() always stops whichever
+                                // timer is current.
                                 _timer?.Dispose();
-                                _timer = new Timer((double)Math.Max((int)incrementTimer, 1)) { AutoReset = true };
+                                _timer = new Timer(Math.Max((int)incrementTimer, 1)) { AutoReset = true };
                                 _timer.Elapsed += delegate
                                 {
                                     lock (Lock)
                                     {
-                                        if (_local != _switch) return;
-                                        if (!step(up)) set();
+                                        if (__switch != _switch) return;
+                                        if (!step(up)) stopTimer();
                                     }
                                     _trigger();
                                 };
                                 _timer.Start();
                             }
-                            else set();
+                            else stopTimer();
                         }
                         _trigger();
                     };
@@ -393,17 +393,17 @@ namespace SOLNOTEC.Support
         /// Called under Lock; the _switch bump makes callbacks already queued by the disposed timer
         /// return.
         /// </summary>
-        private void set() { _switch++; if (_timer == null) return; _timer.Stop(); _timer.Dispose(); _timer = null; }
+        private void stopTimer() { _switch++; if (_timer == null) return; _timer.Stop(); _timer.Dispose(); _timer = null; }
 
         private int _switch;
         private Timer? _timer;
         private int _change;
-        private int _comitted;
+        private int _committed;
         private int _evaluation = 0;
 
         /// <summary>
         /// Only the caller that wins the _evaluation flag invokes onAnalog, each time reading the
-        /// newest value, until _comitted equals _change; other callers return at once. After the
+        /// newest value, until _committed equals _change; other callers return at once. After the
         /// flag is cleared, the outer loop checks again so that a change from a caller that was
         /// turned away is not left unreported. Handler exceptions go to onException and do not stop
         /// delivery.
@@ -420,16 +420,16 @@ namespace SOLNOTEC.Support
                         ushort value;
                         lock (Lock)
                         {
-                            if (_change == _comitted) break;
-                            _comitted = _change;
+                            if (_change == _committed) break;
+                            _committed = _change;
                             value = _shortValue;
                         }
                         try { onAnalog?.Invoke(value); }
-                        catch (Exception e) { onException?.Invoke("SOLNOTECRamp._trigger", e); }
+                        catch (Exception e) { onException?.Invoke("SOLNOTECAnalog._trigger", e); }
                     }
                 }
                 finally { System.Threading.Volatile.Write(ref _evaluation, 0); }
-                lock (Lock) { if (_change == _comitted) break; }
+                lock (Lock) { if (_change == _committed) break; }
             }
         }
     }
