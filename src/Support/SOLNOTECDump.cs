@@ -15,7 +15,7 @@ namespace SOLNOTEC.Support
         /// </summary>
         /// <param name="lead">Leader for Hex.</param>
         /// <param name="data">Data for Hex.</param>
-        /// <returns>Dumpped Hexadecimal output.</returns>
+        /// <returns>Dumped Hexadecimal output.</returns>
         public static string Hex(string? lead, string? data)
         {
             // Characters are narrowed to bytes by SOLNOTECCopy.StringToBytes, so only the low byte
@@ -28,15 +28,15 @@ namespace SOLNOTEC.Support
         /// </summary>
         /// <param name="lead">Leader for Hex.</param>
         /// <param name="data">Data byte[] for Hex.</param>
-        /// <returns>Dumpped Hexadecimal output.</returns>
+        /// <returns>Dumped Hexadecimal output.</returns>
         public static string Hex(string? lead, byte[]? data)
         {
             if (lead == null) lead = string.Empty;
             // Null or empty data returns just the leader.
             if (data == null || data.Length == 0) return lead;
 
-            const int sender = 20;
-            int chunks = (data.Length + sender - 1) / sender;
+            const int bytesPerLine = 20;
+            int chunks = (data.Length + bytesPerLine - 1) / bytesPerLine;
             // Capacity covers the leader, three characters per byte and a margin per 20-byte line.
             var sb = new StringBuilder(lead.Length + (data.Length * 3) + chunks * 2);
             sb.Append(lead);
@@ -44,7 +44,7 @@ namespace SOLNOTEC.Support
             {
                 // Bytes are separated by a space, and every 20th byte starts a new line. For
                 // example, leader "Rx:" with 0x01, 0xAB gives "Rx:01 AB".
-                if (i > 0) sb.Append(i % sender == 0 ? "\n" : " ");
+                if (i > 0) sb.Append(i % bytesPerLine == 0 ? "\n" : " ");
                 sb.Append(data[i].ToString("X2"));
             }
             return sb.ToString();

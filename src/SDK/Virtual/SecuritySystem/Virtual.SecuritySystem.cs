@@ -220,14 +220,14 @@ namespace SOLNOTEC.SDK.Virtual.SecuritySystem
             else _security.Update();
         }
 
-        private bool isValidDisarmCode(string? a)
+        private bool isValidDisarmCode(string? code)
         {
             onConsole?.Invoke(string.Format("{0}.isValidDisarmCode ({1})", MODULE, _disarmCode.Length > 0));
             if (_disarmCode.Length == 0) return true;                                           // --> always disarmable
             // Example: with 1234 configured, " 1234 " is accepted after trimming, "1234x" is
             // rejected, and a null code becomes empty and is rejected. The comparison is ordinal,
             // so case matters.
-            return string.Equals((a ?? string.Empty).Trim(), _disarmCode, StringComparison.Ordinal);
+            return string.Equals((code ?? string.Empty).Trim(), _disarmCode, StringComparison.Ordinal);
         }
 
         private void triggerFunctionButton(string key)
