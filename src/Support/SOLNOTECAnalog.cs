@@ -2,9 +2,9 @@
  * Ramps a ushort value with System.Timers timers, either one step at a time while Raise or Lower
  * is held, or toward a target with Ramp, and raises onAnalog after changes. All state is guarded
  * by Lock. stopTimer() stops the active timer and bumps _switch, so callbacks from an earlier ramp
- * see a different generation and return. Each value write bumps _change, and _trigger hands the latest
- * value to onAnalog outside the lock, one caller at a time, until _committed catches up. Static
- * helpers convert between 0-100 percentages and the 0-65535 scale.
+ * see a different generation and return. Each value write bumps _change, and _trigger hands the
+ * latest value to onAnalog outside the lock, one caller at a time, until _committed catches up.
+ * Static helpers convert between 0-100 percentages and the 0-65535 scale.
  */
 using System;
 using System.Timers;

@@ -174,7 +174,8 @@ namespace SOLNOTEC.SDK.Host
 
         /// <summary>
         /// Runs when the poller times out. It records the thread and generation under the lock,
-        /// runs the action outside it, and removes that record afterwards even if the action throws.
+        /// runs the action outside it, and removes that record afterwards even if the action
+        /// throws.
         /// </summary>
         private void runLink(Action link, int generation)
         {
